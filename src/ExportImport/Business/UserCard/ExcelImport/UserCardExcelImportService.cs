@@ -1,5 +1,4 @@
 using System.Linq.Expressions;
-using Syncfusion.Compression.Zip;
 using Microsoft.AspNetCore.DataProtection;
 using Hangfire;
 using Hangfire.Storage;
@@ -221,7 +220,7 @@ END;
     [AutomaticRetry(Attempts = 3)]
     public async Task ValidateAsync(Guid applicationId, Guid batchId, Framework.Business.RequestUser actor, CancellationToken cancellationToken)
     {
-        await using var connection = _storage.GetConnection();
+        using var connection = _storage.GetConnection();
         // All three entry points take the same per-batch lock, so validation, confirmation and
         // import never run on one batch at the same time; acquiring it fails after 5 seconds.
         using var mutex = connection.AcquireDistributedLock($"reader-excel:{batchId}", TimeSpan.FromSeconds(5));
@@ -287,7 +286,7 @@ END;
 
     public async Task<ExcelImportBatchResponse> ConfirmAsync(Guid applicationId, Guid batchId, Framework.Business.RequestUser actor)
     {
-        await using var connection = _storage.GetConnection();
+        using var connection = _storage.GetConnection();
         using var mutex = connection.AcquireDistributedLock($"reader-excel:{batchId}", TimeSpan.FromSeconds(5));
         var batch = await BatchAsync(applicationId, batchId, actor);
 
@@ -308,7 +307,7 @@ END;
     [AutomaticRetry(Attempts = 3)]
     public async Task ProcessAsync(Guid applicationId, Guid batchId, Framework.Business.RequestUser actor, CancellationToken cancellationToken)
     {
-        await using var connection = _storage.GetConnection();
+        using var connection = _storage.GetConnection();
         using var mutex = connection.AcquireDistributedLock($"reader-excel:{batchId}", TimeSpan.FromSeconds(5));
         var batch = await BatchAsync(applicationId, batchId, actor);
         // FailedImport is accepted so a retry, or a new confirmation, resumes where the checkpoint

@@ -18,7 +18,7 @@ namespace GALREVAN.SLibrary.ExportImport.Business.UserCard.ExcelImport
  // The optional ReaderTypes sheet maps column A codes to column B ids. A bad id or a repeated code
  // rejects the whole file rather than one row.
  if(lookup!=null){ if(lookup.UsedRange.LastRow>MaxRows+1)throw new InvalidDataException("Danh mục trong tệp quá lớn."); for(var i=2;i<=lookup.UsedRange.LastRow;i++){var code=lookup.Range[i,1].DisplayText.Trim();if(code.Length==0)continue;if(!Guid.TryParse(lookup.Range[i,2].DisplayText,out var id)||!map.TryAdd(code,id))throw new InvalidDataException("Bảng ánh xạ kiểu bạn đọc trong tệp không hợp lệ.");}}
- var output=new List<(ReaderExcelImportRow,string)>();
+ var output=new List<(ReaderExcelImportRow Row,string Password)>();
  // Rows whose nine cells are all blank are skipped and do not count as data.
  for(var r=2;r<=sheet.UsedRange.LastRow;r++){var values=Enumerable.Range(1,9).Select(c=>sheet.Range[r,c].DisplayText.Trim()).ToArray(); if(values.All(string.IsNullOrEmpty))continue;
   var errors=new List<string>(); if(Enumerable.Range(1,9).Any(c=>sheet.Range[r,c].HasFormula))errors.Add("Không chấp nhận công thức trong ô nhập dữ liệu.");

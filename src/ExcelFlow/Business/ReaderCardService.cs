@@ -1,0 +1,5 @@
+namespace GALREVAN.SLibrary.ExcelFlow.Business;
+
+public class ReaderCardService : IReaderCardService
+{
+}

@@ -1,0 +1,5 @@
+namespace GALREVAN.SLibrary.Export.Business.Catalog;
+
+public class CatalogExportService : ICatalogExportService
+{
+}

@@ -1,0 +1,5 @@
+namespace GALREVAN.SLibrary.ExportImport.Business.UserCard;
+
+public class UserCardExportService : IUserCardExportService
+{
+}
