@@ -5,14 +5,14 @@ using ClosedXML.Excel;
 
 namespace Syncfusion.XlsIO;
 
-public enum ExcelVersion { Excel97to2003, Excel2007, Excel2010, Excel2013, Excel2016 }
+public enum ExcelVersion { Excel2016 }
 
 /// <summary>User is a list validation.</summary>
 public enum ExcelDataType { Any, User }
 
-public enum ExcelErrorStyle { Stop, Warning, Info }
+public enum ExcelErrorStyle { Stop }
 
-public enum WorksheetVisibility { Visible, Hidden, StrongHidden }
+public enum WorksheetVisibility { Visible, Hidden }
 
 public interface IApplication
 {
@@ -39,7 +39,7 @@ public interface IWorksheet
     string Name { get; set; }
     Ranges Range { get; }
     IRange UsedRange { get; }
-    WorksheetVisibility Visibility { get; set; }
+    WorksheetVisibility Visibility { set; }
     void InsertRow(int rowIndex, int count);
     void DeleteRow(int rowIndex, int count);
 }
@@ -118,11 +118,7 @@ public sealed class Workbooks : IDisposable
         public Ranges Range { get; } = new(sheet);
         public IRange UsedRange => new Range(sheet.RangeUsed() ?? sheet.Range(1, 1, 1, 1));
 
-        public WorksheetVisibility Visibility
-        {
-            get => (WorksheetVisibility)sheet.Visibility;
-            set => sheet.Visibility = (XLWorksheetVisibility)value;
-        }
+        public WorksheetVisibility Visibility { set => sheet.Visibility = (XLWorksheetVisibility)value; }
 
         public void InsertRow(int rowIndex, int count) => sheet.Row(rowIndex).InsertRowsAbove(count);
         public void DeleteRow(int rowIndex, int count) => sheet.Rows(rowIndex, rowIndex + count - 1).Delete();
@@ -170,13 +166,8 @@ internal sealed class DataValidation(IXLDataValidation validation) : IDataValida
     /// <summary>Without IsListInFormula the formula is a reference, such as "=ReaderTypeOptions".</summary>
     public string FirstFormula { set => validation.MinValue = value.TrimStart('='); }
 
-    public bool IsListInFormula
-    {
-        set
-        {
-            if (value) validation.MinValue = "\"" + validation.MinValue.Trim('"') + "\"";
-        }
-    }
+    /// <summary>This repository sets it false only: the formula is a reference, as FirstFormula stores it.</summary>
+    public bool IsListInFormula { set { } }
 
     public bool IsSuppressDropDownArrow { set => validation.InCellDropdown = !value; }
     public bool IsEmptyCellAllowed { set => validation.IgnoreBlanks = value; }
@@ -193,7 +184,7 @@ public sealed class CellStyle(IXLStyle style)
 
 public sealed class Font(IXLFont font)
 {
-    public bool Bold { get => font.Bold; set => font.Bold = value; }
+    public bool Bold { set => font.Bold = value; }
 }
 
 public sealed class Names(XLWorkbook book)
