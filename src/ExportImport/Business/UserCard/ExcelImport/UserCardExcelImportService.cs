@@ -377,7 +377,7 @@ END;
                     // The duration policy is read from the reader type's metadata and fills
                     // ExpiredDate only when the row left it empty; for example an issue date of
                     // 15/03/2024 and a value of 12 gives 15/03/2025, written back as dd/MM/yyyy so
-                    // the error export and row listing show it.
+                    // the row listing shows it; the error export keeps the template's columns.
                     var creationFeePolicy = reader!.MetadataContentObjs?.FirstOrDefault(x => x.FieldName == "AccountDurationMonths")?.FieldValues;
                     if (row.ExpiredDate is null && int.TryParse(creationFeePolicy, NumberStyles.Integer, CultureInfo.InvariantCulture, out var creationFeeMonths) && creationFeeMonths > 0 && row.IssueDate.HasValue)
                     {
