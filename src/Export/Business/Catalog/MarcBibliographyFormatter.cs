@@ -57,7 +57,7 @@ public static class MarcBibliographyFormatter
     {
         ArgumentNullException.ThrowIfNull(fields);
 
-        var firstArea = GetValue(fields, BibliographyMarcFields.Author);
+        var author = GetValue(fields, BibliographyMarcFields.Author);
         var title = BuildArea(fields,
             (BibliographyMarcFields.Title, string.Empty),
             (BibliographyMarcFields.ParallelTitle, " "),
@@ -66,16 +66,15 @@ public static class MarcBibliographyFormatter
 
         // Trailing dots are trimmed from the author so exactly one ". " separates it from the
         // title.
-        var mergedTitle = string.IsNullOrWhiteSpace(firstArea)
+        var mergedTitle = string.IsNullOrWhiteSpace(author)
             ? title
             : string.IsNullOrWhiteSpace(title)
-                ? firstArea
-                : $"{firstArea.TrimEnd('.')}. {title}";
+                ? author
+                : $"{author.TrimEnd('.')}. {title}";
 
         var areas = new List<string>();
         AddArea(areas, mergedTitle);
-        var edition = GetValue(fields, BibliographyMarcFields.Edition);
-        AddArea(areas, edition);
+        AddArea(areas, GetValue(fields, BibliographyMarcFields.Edition));
 
         AddArea(areas, GetValue(fields, BibliographyMarcFields.HostItemTitle));
 
