@@ -273,7 +273,7 @@ public class SerialIssueExportExcelService : ISerialIssueExportExcelService
                     {
                         new()
                         {
-                            FieldValues = fieldValue.ToString(),
+                            FieldValues = fieldValue,
                             FieldOperator = "EQ",
                             DataType = "TEXT"
                         }
@@ -310,13 +310,13 @@ public class SerialIssueExportExcelService : ISerialIssueExportExcelService
                     {
                         new()
                         {
-                            FieldValues = fromFieldValue.ToString(),
+                            FieldValues = fromFieldValue,
                             FieldOperator = "GE",
                             DataType = "DATE"
                         },
                         new()
                         {
-                            FieldValues = toFieldValue.ToString(),
+                            FieldValues = toFieldValue,
                             FieldOperator = "LE",
                             DataType = "DATE"
                         }
