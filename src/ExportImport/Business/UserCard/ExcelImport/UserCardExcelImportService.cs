@@ -189,7 +189,7 @@ END;
     {
         await EnsureSchemaAsync();
         // Only .xlsx files from 1 byte up to 20 MB are accepted.
-        if (!fileName.EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase) || file.Length == 0 || file.Length > 20 * 1024 * 1024) throw new ArgumentException("Chỉ nhận file .xlsx có dung lượng tối đa 20 MB.");
+        if (!fileName.EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase) || file.Length == 0 || file.Length > UserCardExcelParser.MaxFileBytes) throw new ArgumentException("Chỉ nhận file .xlsx có dung lượng tối đa 20 MB.");
         await LibraryAsync(applicationId, libraryId);
         // Only the file name is kept, without any client path, and the file content is stored
         // protected until validation finishes.
@@ -232,7 +232,7 @@ END;
 
         try
         {
-            var library = await LibraryAsync(applicationId, batch.LibraryId);
+            await LibraryAsync(applicationId, batch.LibraryId);
             var categories = await CategoriesAsync(applicationId);
             var rows = UserCardExcelParser.Parse(Protector(applicationId).Unprotect(batch.ProtectedFile), categories);
             batch.Total = rows.Count;
@@ -327,10 +327,10 @@ END;
                 foreach (var row in rows)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    var reader = await _categories.FindAsync(applicationId, "reader-type", row.ReaderTypeId!.Value);
+                    var readerType = await _categories.FindAsync(applicationId, "reader-type", row.ReaderTypeId!.Value);
                     var existing = await _partners.FindAsync(applicationId, row.ReaderId);
                     GALREVAN.Identity.DB.Entities.IdmUser? user = row.UserName.Length == 0 ? null : await _users.FindAsync(applicationId, row.UserId);
-                    var failure = reader is null || reader.IsDeleted || string.IsNullOrWhiteSpace(reader.Code) ? "Kiểu bạn đọc không còn hợp lệ." : null;
+                    var failure = readerType is null || readerType.IsDeleted || string.IsNullOrWhiteSpace(readerType.Code) ? "Kiểu bạn đọc không còn hợp lệ." : null;
                     if (row.Code.Length > 0 && await _partners.FindByCodeAsync(applicationId, row.Code) is { } taken && taken.Id != row.ReaderId) failure = "Mã bạn đọc đã được sử dụng sau khi kiểm tra.";
                     if (row.UserName.Length > 0 && user is null && !await _users.IsUsernameAvailability(applicationId, row.UserName)) failure = "Tài khoản đã được sử dụng sau khi kiểm tra.";
                     if (failure is not null)
@@ -353,7 +353,7 @@ END;
                     row.Status = "Processing";
                     // A code is drawn only when the sheet gave none; the year comes from the issue
                     // date.
-                    if (row.Code.Length == 0) { row.Code = await NextCodeAsync(applicationId, library.Code, reader!.Code, row.IssueDate!.Value.Year); }
+                    if (row.Code.Length == 0) { row.Code = await NextCodeAsync(applicationId, library.Code, readerType!.Code, row.IssueDate!.Value.Year); }
                     await _db.SaveChangesAsync(cancellationToken);
 
                     // The drawn code is checked against existing readers again because a sequence
@@ -378,10 +378,10 @@ END;
                     // ExpiredDate only when the row left it empty; for example an issue date of
                     // 15/03/2024 and a value of 12 gives 15/03/2025, written back as dd/MM/yyyy so
                     // the row listing shows it; the error export keeps the template's columns.
-                    var creationFeePolicy = reader!.MetadataContentObjs?.FirstOrDefault(x => x.FieldName == "AccountDurationMonths")?.FieldValues;
-                    if (row.ExpiredDate is null && int.TryParse(creationFeePolicy, NumberStyles.Integer, CultureInfo.InvariantCulture, out var creationFeeMonths) && creationFeeMonths > 0 && row.IssueDate.HasValue)
+                    var durationPolicy = readerType!.MetadataContentObjs?.FirstOrDefault(x => x.FieldName == "AccountDurationMonths")?.FieldValues;
+                    if (row.ExpiredDate is null && int.TryParse(durationPolicy, NumberStyles.Integer, CultureInfo.InvariantCulture, out var durationMonths) && durationMonths > 0 && row.IssueDate.HasValue)
                     {
-                        row.ExpiredDate = row.IssueDate.Value.AddMonths(creationFeeMonths);
+                        row.ExpiredDate = row.IssueDate.Value.AddMonths(durationMonths);
                         row.ExpiredDateText = row.ExpiredDate.Value.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
                     }
                     // A fee set on the row wins; otherwise the reader type's AccountCreationFee
@@ -390,15 +390,15 @@ END;
                     var fee = row.AccountCreationFee ?? 0m;
                     if (!row.AccountCreationFee.HasValue)
                     {
-                        var policy = reader.MetadataContentObjs?.FirstOrDefault(x => x.FieldName == "AccountCreationFee")?.FieldValues;
-                        if (!string.IsNullOrWhiteSpace(policy) && decimal.TryParse(policy, NumberStyles.Any, CultureInfo.InvariantCulture, out var catalog) && catalog >= 0) fee = catalog;
+                        var policy = readerType.MetadataContentObjs?.FirstOrDefault(x => x.FieldName == "AccountCreationFee")?.FieldValues;
+                        if (!string.IsNullOrWhiteSpace(policy) && decimal.TryParse(policy, NumberStyles.Any, CultureInfo.InvariantCulture, out var policyFee) && policyFee >= 0) fee = policyFee;
                     }
                     // A zero fee is recorded as already paid.
                     var paymentStatus = fee > 0 ? "unpaid" : "paid";
                     var paymentLabel = fee > 0 ? "Chưa thanh toán" : "Đã thanh toán";
                     var feeText = fee.ToString("0.##", CultureInfo.InvariantCulture);
 
-                    var request = new UserCardRequestModel { Id = row.ReaderId, Code = row.Code, Name = row.Name, Street = row.Street, PhoneNumber = row.PhoneNumber, Birthday = row.Birthday, CreatedOnDate = row.IssueDate, Date = row.ExpiredDate, ExpiredDate = row.ExpiredDate, CardStatus = (int)Enums.UserCardStatusEnum.registration, DepartmentGroup = new ObjectT { Id = library.Id, Code = library.Code, Name = library.Name }, GroupType = new ObjectT { Id = reader.Id, Code = reader.Code, Name = reader.Name }, UserId = user?.Id, AccountUserName = row.UserName.Length > 0 ? row.UserName : null, AccountCreationFee = fee, AccountCreationFeeStatus = paymentStatus, IsAccountCreationFeePaid = fee == 0, MetadataContentObjs = new List<GALREVAN.Framework.Entities.Metadata.MetaField> { new("CreatedOnDate", row.IssueDate!.Value.ToString("yyyy-MM-dd")), new("AccountCreationFee", feeText) { FieldValueTexts = feeText }, new("AccountCreationFeeStatus", paymentStatus) { FieldValueTexts = paymentLabel } } };
+                    var request = new UserCardRequestModel { Id = row.ReaderId, Code = row.Code, Name = row.Name, Street = row.Street, PhoneNumber = row.PhoneNumber, Birthday = row.Birthday, CreatedOnDate = row.IssueDate, Date = row.ExpiredDate, ExpiredDate = row.ExpiredDate, CardStatus = (int)Enums.UserCardStatusEnum.registration, DepartmentGroup = new ObjectT { Id = library.Id, Code = library.Code, Name = library.Name }, GroupType = new ObjectT { Id = readerType.Id, Code = readerType.Code, Name = readerType.Name }, UserId = user?.Id, AccountUserName = row.UserName.Length > 0 ? row.UserName : null, AccountCreationFee = fee, AccountCreationFeeStatus = paymentStatus, IsAccountCreationFeePaid = fee == 0, MetadataContentObjs = new List<GALREVAN.Framework.Entities.Metadata.MetaField> { new("CreatedOnDate", row.IssueDate!.Value.ToString("yyyy-MM-dd")), new("AccountCreationFee", feeText) { FieldValueTexts = feeText }, new("AccountCreationFeeStatus", paymentStatus) { FieldValueTexts = paymentLabel } } };
                     if (row.ExpiredDate.HasValue) { var date = row.ExpiredDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture); request.MetadataContentObjs.Add(new("Date", date) { FieldValueTexts = date }); request.MetadataContentObjs.Add(new("ExpiredDate", date) { FieldValueTexts = date }); }
                     await _cards.SaveAsync(applicationId, request, actor);
 
@@ -489,12 +489,12 @@ END;
         if (imported.Count == 0) return;
         foreach (var group in imported.GroupBy(x => new { x.ReaderTypeId, x.Year }))
         {
-            var reader = await _categories.FindAsync(applicationId, "reader-type", group.Key.ReaderTypeId!.Value);
-            if (reader is null || string.IsNullOrWhiteSpace(reader.Code)) continue;
-            var prefCode = libraryCode.Trim().Trim('.'); var readerCode = reader.Code.Trim().Trim('.');
+            var readerType = await _categories.FindAsync(applicationId, "reader-type", group.Key.ReaderTypeId!.Value);
+            if (readerType is null || string.IsNullOrWhiteSpace(readerType.Code)) continue;
+            var prefixCode = libraryCode.Trim().Trim('.'); var readerCode = readerType.Code.Trim().Trim('.');
             // The library code is appended to the reader type code unless it already ends with it,
             // so a reader code "SV" with library "A1" gives "SVA1" while "SVA1" stays as is.
-            var normalizedReaderCode = readerCode.EndsWith(prefCode, StringComparison.Ordinal) ? readerCode : readerCode + prefCode;
+            var normalizedReaderCode = readerCode.EndsWith(prefixCode, StringComparison.Ordinal) ? readerCode : readerCode + prefixCode;
             // Two-digit year with leading zero, so 2024 becomes "24" and 2005 becomes "05"; this
             // must match the format NextCodeAsync uses, or the sequence key will not be found.
             var shortYear = $"{group.Key.Year % 100:00}";
